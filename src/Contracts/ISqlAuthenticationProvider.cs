@@ -1,0 +1,8 @@
+/*
+ * An empty class that declares no members.
+ */
+namespace Administration.Data.Contracts;
+
+public class ISqlAuthenticationProvider
+{
+}

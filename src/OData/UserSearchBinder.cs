@@ -1,0 +1,29 @@
+using Administration.Data.Models.Structure.Listing;
+using Microsoft.AspNetCore.OData.Query.Expressions;
+using Microsoft.OData.UriParser;
+using System.Linq.Expressions;
+
+namespace Administration.Data.OData
+{
+    public class UserSearchBinder : ISearchBinder
+    {
+        public Expression BindSearch(SearchClause searchClause, QueryBinderContext context)
+        {
+            if (searchClause.Expression is SearchTermNode searchTermNode)
+            {
+                switch (context.ElementClrType.Name)
+                {
+                    case nameof(ListUser):
+                        return (Expression<Func<ListUser, bool>>)(p => ((p.FirstName + " " + p.LastName).Contains((string?)searchTermNode.Text) || ((p.Reference != null && p.Reference.Contains((string?)searchTermNode.Text)) || ((p.Email != null && p.Email.Contains((string?)searchTermNode.Text)) || (p.DisplayName != null && p.DisplayName.Contains((string?)searchTermNode.Text)))) || p.CustomProperties.Any((SimpleUserCustomProperty c) => (c.PropertyValue != null && c.PropertyValue.Contains((string?)searchTermNode.Text)))));
+                    case nameof(ListOrganisation):
+                        return (Expression<Func<ListOrganisation, bool>>)(p => (p.Name.Contains((string?)searchTermNode.Text) || (p.Reference != null && p.Reference.Contains((string?)searchTermNode.Text)) || p.CustomProperties.Any((SimpleOrganisationCustomProperty c) => (c.PropertyValue != null && c.PropertyValue.Contains((string?)searchTermNode.Text)))));
+                    case nameof(ListGroup):
+                        return (Expression<Func<ListGroup, bool>>)(p => (p.Name.Contains((string?)searchTermNode.Text) || (p.Reference != null && p.Reference.Contains((string?)searchTermNode.Text)) || p.CustomProperties.Any((SimpleGroupCustomProperty c) => (c.PropertyValue != null && c.PropertyValue.Contains((string?)searchTermNode.Text)))));
+                    default:
+                        break;
+                }
+            }
+            throw new NotImplementedException();
+        }
+    }
+}

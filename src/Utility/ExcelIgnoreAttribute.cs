@@ -1,0 +1,8 @@
+using System;
+
+namespace Administration.Data.Utility
+{
+    [AttributeUsage(AttributeTargets.Property)]
+    public class ExcelIgnoreAttribute : Attribute
+    { }
+}
