@@ -15,37 +15,37 @@ public interface IConnectionProvider
 
     Task<SqlConnection> GetOpenConnectionAsync();
 
-    Task<T> ExecuteQueryAsync<T>(string query, SqlParameter[]? parameters = null) where T : new();
+    Task<T> ExecuteQueryAsync<T>(string query, params SqlParameter[]? parameters) where T : new();
 
-    T? ExecuteQuery<T>(string query, SqlParameter[]? parameters = null) where T : new();
+    T? ExecuteQuery<T>(string query, params SqlParameter[]? parameters) where T : new();
 
-    Task<List<T>> ExecuteListQueryAsync<T>(string query, SqlParameter[]? parameters = null) where T : new();
+    Task<List<T>> ExecuteListQueryAsync<T>(string query, params SqlParameter[]? parameters) where T : new();
 
-    Task<T> ExecuteScalarAsync<T>(string query, SqlParameter[]? parameters = null);
+    Task<T> ExecuteScalarAsync<T>(string query, params SqlParameter[]? parameters);
 
-    T? ExecuteScalar<T>(string query, SqlParameter[]? parameters = null);
+    T? ExecuteScalar<T>(string query, params SqlParameter[]? parameters);
 
-    Task ExecuteNonQueryAsync(string query, SqlParameter[]? parameters = null);
+    Task ExecuteNonQueryAsync(string query, params SqlParameter[]? parameters);
 
-    Task ExecuteNonQueryStoredProcedureAsync(string query, SqlParameter[]? parameters = null);
+    Task ExecuteNonQueryStoredProcedureAsync(string query, params SqlParameter[]? parameters);
 
-    void ExecuteNonQueryStoredProcedure(string query, SqlParameter[]? parameters = null);
+    void ExecuteNonQueryStoredProcedure(string query, params SqlParameter[]? parameters);
 
-    Task<T?> ExecuteScalarStoredProcedureAsync<T>(string storedProcedure, SqlParameter[]? parameters = null);
+    Task<T?> ExecuteScalarStoredProcedureAsync<T>(string storedProcedure, params SqlParameter[]? parameters);
 
-    T? ExecuteScalarStoredProcedure<T>(string storedProcedure, SqlParameter[]? parameters = null);
+    T? ExecuteScalarStoredProcedure<T>(string storedProcedure, params SqlParameter[]? parameters);
 
     /// <summary>
     /// Both the list and its items are nullable in these stored procedure variants, so callers
     /// check both.
     /// </summary>
-    Task<List<T?>?> ExecuteListQueryStoredProcedureAsync<T>(string storedProcedure, SqlParameter[]? parameters = null)
+    Task<List<T?>?> ExecuteListQueryStoredProcedureAsync<T>(string storedProcedure, params SqlParameter[]? parameters)
         where T : new();
 
-    List<T?>? ExecuteListQueryStoredProcedure<T>(string storedProcedure, SqlParameter[]? parameters = null)
+    List<T?>? ExecuteListQueryStoredProcedure<T>(string storedProcedure, params SqlParameter[]? parameters)
         where T : new();
     
-    Task<List<T?>?> ExecuteListScalarQueryStoredProcedureAsync<T>(string storedProcedure, SqlParameter[]? parameters = null);
+    Task<List<T?>?> ExecuteListScalarQueryStoredProcedureAsync<T>(string storedProcedure, params SqlParameter[]? parameters);
 
-    List<T?>? ExecuteListScalarQueryStoredProcedure<T>(string storedProcedure, SqlParameter[]? parameters = null);
+    List<T?>? ExecuteListScalarQueryStoredProcedure<T>(string storedProcedure, params SqlParameter[]? parameters);
 }

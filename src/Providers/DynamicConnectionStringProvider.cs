@@ -1,6 +1,6 @@
 using Administration.Data.Contracts;
 using Administration.Data.Models.Options;
-using Mkm.Security.B2C.Contracts;
+using Synemex.Security.B2C.Contracts;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Options;
 using System.Threading.Tasks;

@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 using Administration.Data.Contracts;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;
-using Mkm.Security.Core;
+using Synemex.Security.Core;
 
 namespace Administration.Data.Providers;
 

@@ -24,7 +24,7 @@ namespace Administration.Data.Providers
 
         //Execute Query & SP
 
-        public async Task<T> ExecuteScalarStoredProcedureAsync<T>(string storedProcedure, SqlParameter[] parameters = null)
+        public async Task<T> ExecuteScalarStoredProcedureAsync<T>(string storedProcedure, params SqlParameter[]? parameters)
         {
             using (SqlConnection connection = await GetOpenConnectionAsync())
             {
@@ -41,7 +41,7 @@ namespace Administration.Data.Providers
             }
         }
 
-        public T ExecuteScalarStoredProcedure<T>(string storedProcedure, SqlParameter[] parameters = null)
+        public T ExecuteScalarStoredProcedure<T>(string storedProcedure, params SqlParameter[]? parameters)
         {
             using (SqlConnection connection = GetOpenConnection())
             {
@@ -57,7 +57,7 @@ namespace Administration.Data.Providers
                 }
             }
         }
-        public async Task ExecuteNonQueryAsync(string query, SqlParameter[] parameters = null)
+        public async Task ExecuteNonQueryAsync(string query, params SqlParameter[]? parameters)
         {
             using (SqlConnection connection = await GetOpenConnectionAsync())
             {
@@ -73,7 +73,7 @@ namespace Administration.Data.Providers
             }
         }
 
-        public async Task ExecuteNonQueryStoredProcedureAsync(string storedProcedure, SqlParameter[] parameters = null)
+        public async Task ExecuteNonQueryStoredProcedureAsync(string storedProcedure, params SqlParameter[]? parameters)
         {
             using (SqlConnection connection = await GetOpenConnectionAsync())
             {
@@ -89,7 +89,7 @@ namespace Administration.Data.Providers
                 }
             }
         }
-        public void ExecuteNonQueryStoredProcedure(string storedProcedure, SqlParameter[] parameters = null)
+        public void ExecuteNonQueryStoredProcedure(string storedProcedure, params SqlParameter[]? parameters)
         {
             using (SqlConnection connection = GetOpenConnection())
             {
@@ -106,7 +106,7 @@ namespace Administration.Data.Providers
             }
         }
 
-        public async Task<List<T>> ExecuteListQueryAsync<T>(string query, SqlParameter[] parameters = null) where T : new()
+        public async Task<List<T>> ExecuteListQueryAsync<T>(string query, params SqlParameter[]? parameters) where T : new()
         {
             using (SqlConnection connection = await GetOpenConnectionAsync())
             {
@@ -134,7 +134,7 @@ namespace Administration.Data.Providers
             }
         }
 
-        public async Task<T> ExecuteQueryAsync<T>(string query, SqlParameter[] parameters = null) where T : new()
+        public async Task<T> ExecuteQueryAsync<T>(string query, params SqlParameter[]? parameters) where T : new()
         {
             using (SqlConnection connection = await GetOpenConnectionAsync())
             {
@@ -162,7 +162,7 @@ namespace Administration.Data.Providers
             }
         }
 
-        public T ExecuteQuery<T>(string query, SqlParameter[] parameters = null) where T : new()
+        public T ExecuteQuery<T>(string query, params SqlParameter[]? parameters) where T : new()
         {
             using (SqlConnection connection = GetOpenConnection())
             {
@@ -225,7 +225,7 @@ EXEC sp_set_session_context @key=N'OrganisationHierarchy', @value=@OrganisationH
             return connection;
         }
 
-        public async Task<T> ExecuteScalarAsync<T>(string query, SqlParameter[] parameters = null)
+        public async Task<T> ExecuteScalarAsync<T>(string query, params SqlParameter[]? parameters)
         {
             using (SqlConnection connection = await GetOpenConnectionAsync())
             {
@@ -240,7 +240,7 @@ EXEC sp_set_session_context @key=N'OrganisationHierarchy', @value=@OrganisationH
                 }
             }
         }
-        public T ExecuteScalar<T>(string query, SqlParameter[] parameters = null)
+        public T ExecuteScalar<T>(string query, params SqlParameter[]? parameters)
         {
             using (SqlConnection connection = GetOpenConnection())
             {
@@ -257,7 +257,7 @@ EXEC sp_set_session_context @key=N'OrganisationHierarchy', @value=@OrganisationH
         }
        
 
-        public async Task<List<T>> ExecuteListQueryStoredProcedureAsync<T>(string storedProcedure, SqlParameter[] parameters = null) where T : new()
+        public async Task<List<T>> ExecuteListQueryStoredProcedureAsync<T>(string storedProcedure, params SqlParameter[]? parameters) where T : new()
         {
             using (SqlConnection connection = await GetOpenConnectionAsync())
             {
@@ -285,7 +285,7 @@ EXEC sp_set_session_context @key=N'OrganisationHierarchy', @value=@OrganisationH
                 }
             }
         }
-        public List<T> ExecuteListQueryStoredProcedure<T>(string storedProcedure, SqlParameter[] parameters = null) where T : new()
+        public List<T> ExecuteListQueryStoredProcedure<T>(string storedProcedure, params SqlParameter[]? parameters) where T : new()
         {
             using (SqlConnection connection = GetOpenConnection())
             {
@@ -314,7 +314,7 @@ EXEC sp_set_session_context @key=N'OrganisationHierarchy', @value=@OrganisationH
             }
         }
 
-        public async Task<List<T>> ExecuteListScalarQueryStoredProcedureAsync<T>(string storedProcedure, SqlParameter[] parameters = null)
+        public async Task<List<T>> ExecuteListScalarQueryStoredProcedureAsync<T>(string storedProcedure, params SqlParameter[]? parameters)
         {
             using (SqlConnection connection = await GetOpenConnectionAsync())
             {
@@ -338,7 +338,7 @@ EXEC sp_set_session_context @key=N'OrganisationHierarchy', @value=@OrganisationH
                 }
             }
         }
-        public List<T> ExecuteListScalarQueryStoredProcedure<T>(string storedProcedure, SqlParameter[] parameters = null)
+        public List<T> ExecuteListScalarQueryStoredProcedure<T>(string storedProcedure, params SqlParameter[]? parameters)
         {
             using (SqlConnection connection = GetOpenConnection())
             {

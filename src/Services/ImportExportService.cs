@@ -5,7 +5,7 @@ using Administration.Data.Models.Structure;
 using ClosedXML.Excel;
 using ExcelDataReader;
 using Microsoft.Extensions.Logging;
-using Mkm.Tenant.Core.Models;
+using Synemex.Tenant.Core.Models;
 using System.ComponentModel.DataAnnotations;
 using System.Data;
 using System.Reflection;

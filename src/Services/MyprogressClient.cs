@@ -18,6 +18,11 @@ public class MyprogressClient : IDataClient
         _logger = logger;
     }
 
+    public Task<string> FetchAsync(string systemUrl, string apiUrl, string authToken, string content = "")
+    {
+        return SendAsync(systemUrl, apiUrl, authToken);
+    }
+
     public async Task<String> SendAsync(string systemUrl, string apiUrl, string authToken, string content = "")
     {
         _httpClient.DefaultRequestHeaders.Clear();

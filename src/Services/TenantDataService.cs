@@ -8,7 +8,7 @@ using Administration.Data.Models;
 using Administration.Data.Models.Structure;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;
-using Mkm.Tenant.Core.Models;
+using Synemex.Tenant.Core.Models;
 
 namespace Administration.Data.Services
 {
@@ -76,6 +76,55 @@ FOR JSON PATH, WITHOUT_ARRAY_WRAPPER
 ";
         public async Task<Tenant> GetTenant(Guid tenantId) {
             return await _connectionProvider.ExecuteQueryAsync<Tenant>(GetSimpleTenantByIdSQL, new SqlParameter("TenantId", tenantId.ToString()));
+        }
+
+        private const string TenantUpdateSP = "sp_TenantUpdate";
+        private const string TenantDeleteSP = "sp_TenantDelete";
+        private const string TenantDeleteAllDataSP = "sp_TenantDeleteAllData";
+        private const string TenantExportSP = "sp_TenantExport";
+        private const string TenantImportSP = "sp_TenantImport";
+
+        private const string GetTenantsSQL = @"
+SELECT [TenantId]
+      ,[TenantName]
+      ,[PrimaryUrl]
+      ,[TenantDescription]
+      ,[TenantShortName]
+      ,[ApigatewayUrl]
+  FROM [dbo].[Tenants]
+FOR JSON PATH
+";
+
+        public async Task<List<Tenant>> GetTenants() {
+            return await _connectionProvider.ExecuteListQueryAsync<Tenant>(GetTenantsSQL);
+        }
+
+        public async Task<Tenant> UpdateTenant(Guid tenantId, Tenant tenant) {
+            var tenantJson = JsonSerializer.Serialize(tenant, _jsonSerializerOptions);
+            await _connectionProvider.ExecuteNonQueryStoredProcedureAsync(TenantUpdateSP, new SqlParameter("tenantId", tenantId), new SqlParameter("tenant", tenantJson));
+            return await GetTenant(tenantId);
+        }
+
+        public async Task DeleteTenant(Guid tenantId) {
+            await _connectionProvider.ExecuteNonQueryStoredProcedureAsync(TenantDeleteSP, new SqlParameter("tenantId", tenantId));
+        }
+
+        public async Task DeleteTenantAndAllData(Guid tenantId) {
+            await _connectionProvider.ExecuteNonQueryStoredProcedureAsync(TenantDeleteAllDataSP, new SqlParameter("tenantId", tenantId));
+        }
+
+        /// <summary>
+        /// The tenant's languages, roles, group types and terminology as one JSON document.
+        /// </summary>
+        public async Task<Stream> ExportTenant(Guid tenantId) {
+            var json = await _connectionProvider.ExecuteScalarStoredProcedureAsync<string>(TenantExportSP, new SqlParameter("tenantId", tenantId));
+            return new MemoryStream(System.Text.Encoding.UTF8.GetBytes(json));
+        }
+
+        public async Task ImportTenant(Guid tenantId, Stream tenant) {
+            using var reader = new StreamReader(tenant);
+            var json = await reader.ReadToEndAsync();
+            await _connectionProvider.ExecuteNonQueryStoredProcedureAsync(TenantImportSP, new SqlParameter("tenantId", tenantId), new SqlParameter("tenant", json));
         }
 
         public async Task<List<LocalizationModel>> GetTenantLanguages(Guid tenantId) {

@@ -52,6 +52,17 @@ from [dbo].[vw_User_Get]
 FOR JSON PATH, WITHOUT_ARRAY_WRAPPER
 ";
 
+        private const string GetUserBySearchPropertiesFilterSQL = @"
+select top 1 * 
+from [dbo].[vw_User_Get]
+where (@email <> '' and [Email] = @email)
+   or (@externalIdentifier <> '' and [ExternalIdentifier] = @externalIdentifier)
+   or (@firstName <> '' and @lastName <> ''
+       and exists (select 1 from openjson([FirstName]) as fn where fn.[value] = @firstName)
+       and exists (select 1 from openjson([LastName]) as ln where ln.[value] = @lastName))
+FOR JSON PATH, WITHOUT_ARRAY_WRAPPER
+";
+
         public UserDataService(IConnectionProvider connectionProvider, NoHierachyRLSConnectionProvider noHierachyConnectionProvider, JsonSerializerOptions jsonSerializerOptions, ILogger<UserDataService> log, ITenantDataService tenantDataService, IDataClient dataClient, IMyprogressUserDataService myprogressUserDataService)
         {
             _connectionProvider = connectionProvider;
@@ -170,6 +181,20 @@ where [Email] = @email
 
         public async Task<List<User>> GetUsersByIds(List<Guid> userIds) {
             return await _connectionProvider.ExecuteListQueryAsync<User>(GetUsersByIdsSQL, Sql.GuidIdListParameter("ids", userIds));
+        }
+
+        public async Task<User> GetUserBySearchProperties(string emailAddress, string uniqueIdentifier, string firstName, string lastName)
+        {
+            return await _connectionProvider.ExecuteQueryAsync<User>(GetUserBySearchPropertiesFilterSQL,
+                new SqlParameter(Strings.pEmail, emailAddress ?? ""),
+                new SqlParameter("externalIdentifier", uniqueIdentifier ?? ""),
+                new SqlParameter("firstName", firstName ?? ""),
+                new SqlParameter("lastName", lastName ?? ""));
+        }
+
+        public async Task GetUserByIdToStream(Guid id, Stream stream)
+        {
+            await JsonSerializer.SerializeAsync(stream, await GetUserById(id), _jsonSerializerOptions);
         }
 
         public async Task<bool> EmailExists(string email)

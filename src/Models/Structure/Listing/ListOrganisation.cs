@@ -5,7 +5,6 @@
  */
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
-using Synemex.Tenant.Core.EFCore;
 using Administration.Data.Models.Structure;
 using Microsoft.OData.ModelBuilder;
 

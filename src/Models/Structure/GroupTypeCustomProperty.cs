@@ -1,0 +1,6 @@
+namespace Administration.Data.Models.Structure;
+
+public class GroupTypeCustomProperty : CustomProperty
+{
+    public Guid GroupTypeId { get; set; }
+}

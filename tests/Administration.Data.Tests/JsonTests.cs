@@ -1,0 +1,17 @@
+using System.Text.Json;
+using Administration.Converters;
+
+namespace Administration.Data.Tests;
+
+public class JsonTests
+{
+    [Fact]
+    public void DateAtMinimumOrMaximumIsWrittenAsNull()
+    {
+        var options = new JsonSerializerOptions(JsonSerializerDefaults.Web) { Converters = { new NullableDateTimeOffsetConverter() } };
+
+        var json = JsonSerializer.Serialize(new[] { DateTimeOffset.MinValue, DateTimeOffset.MaxValue, new DateTimeOffset(2026, 12, 18, 0, 0, 0, TimeSpan.Zero) }, options);
+
+        Assert.Equal("[null,null,\"2026-12-18T00:00:00+00:00\"]", json);
+    }
+}
