@@ -50,7 +50,7 @@ where [Reference] = @GroupReference
 
         public async Task<Guid?> GetGroupBySystemIdAsync(string systemId)
         {
-            var groupId = await _connectionProvider.ExecuteScalarAsync<Guid>(GetGroupIdBySystemId, new SqlParameter[]
+            var groupId = await _connectionProvider.ExecuteScalarAsync<Guid?>(GetGroupIdBySystemId, new SqlParameter[]
             {
                 new("SystemId", systemId)
             });

@@ -85,7 +85,7 @@ public class ImportExportService : IImportExportService
                                     }
                                 }
                             }
-                            property.SetValue(record, p);
+                            property.SetValue(record, p.Count > 0 ? p : null);
                         }
 
                         var columnName = property.Name;

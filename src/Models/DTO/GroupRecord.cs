@@ -19,13 +19,13 @@ public class GroupRecord : IImportRecord
     /// Name of the group, Mandatory, max length 100
     /// </summary>
     [Required(ErrorMessage = "Name is required.")]
-    [StringLength(100, ErrorMessage = "Name cannot exceed 100 characters.")]
+    [TranslatedStringLength(100, ErrorMessage = "Name cannot exceed 100 characters.")]
     public TranslatedProperty Name { get; set; }
     
     /// <summary>
     /// Description of the group
     /// </summary>
-    [StringLength(500, ErrorMessage = "Description cannot exceed 500 characters.")]
+    [TranslatedStringLength(500, ErrorMessage = "Description cannot exceed 500 characters.")]
     public TranslatedProperty Description { get; set; }
     
     /// <summary>

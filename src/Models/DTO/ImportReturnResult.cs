@@ -7,7 +7,7 @@ namespace Administration.Data.Models.DTO;
 
 public class ImportReturnResult
 {
-    public List<ImportReturnMessage> Messages { get; set; }
+    public List<ImportReturnMessage> Messages { get; set; } = new();
     
-    public List<object> ImportedObjects { get; set; }
+    public List<object> ImportedObjects { get; set; } = new();
 }
