@@ -1,14 +1,14 @@
 using System.Text.Json;
-using Administration.Converters;
+using static Administration.Data.Tests.Stand;
 
 namespace Administration.Data.Tests;
 
 public class JsonTests
 {
     [Fact]
-    public void DateAtMinimumOrMaximumIsWrittenAsNull()
+    public void DateAtMinimumOrMaximumIsWrittenAsNullByTheServicesOptions()
     {
-        var options = new JsonSerializerOptions(JsonSerializerDefaults.Web) { Converters = { new NullableDateTimeOffsetConverter() } };
+        var options = Joined().Get<JsonSerializerOptions>();
 
         var json = JsonSerializer.Serialize(new[] { DateTimeOffset.MinValue, DateTimeOffset.MaxValue, new DateTimeOffset(2026, 12, 18, 0, 0, 0, TimeSpan.Zero) }, options);
 
