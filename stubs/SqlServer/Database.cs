@@ -28,12 +28,12 @@ sealed class Database : IDisposable
     static readonly Regex Print = new(@"^PRINT\s+([^;\r\n]+)", I);
     readonly SqliteConnection conn = new("Data Source=:memory:");
     readonly Dictionary<string, string> procs = new(StringComparer.OrdinalIgnoreCase);
-    readonly Dictionary<string, string> types = new(StringComparer.OrdinalIgnoreCase) { ["GuidIdList"] = "(GuidId UNIQUEIDENTIFIER)" };
+    static readonly Dictionary<string, string> types = new(StringComparer.OrdinalIgnoreCase) { ["GuidIdList"] = "(GuidId UNIQUEIDENTIFIER)" };
     Dictionary<string, object?> context = [];
     Func<bool> cancelled = () => false;
 
     /// <summary>Creates the database from the schema file: `-- PROCEDURE name` … `-- END` blocks are
-    /// procedures, `-- TYPE name (columns)` lines table types, and the rest runs now.</summary>
+    /// procedures, and the rest runs now.</summary>
     public Database(string schemaFile)
     {
         conn.Open();
@@ -49,8 +49,7 @@ sealed class Database : IDisposable
         foreach (var line in File.ReadAllLines(schemaFile))
         {
             Match m;
-            if ((m = Regex.Match(line, @"^\s*--\s*TYPE\s+(?:dbo\.)?(\w+)\s*(\(.*\))\s*$")).Success) types[m.Groups[1].Value] = m.Groups[2].Value;
-            else if ((m = Regex.Match(line, @"^\s*--\s*PROCEDURE\s+(?:\[?dbo\]?\.)?\[?(\w+)\]?\s*$")).Success) { proc = m.Groups[1].Value; body.Clear(); }
+            if ((m = Regex.Match(line, @"^\s*--\s*PROCEDURE\s+(?:\[?dbo\]?\.)?\[?(\w+)\]?\s*$")).Success) { proc = m.Groups[1].Value; body.Clear(); }
             else if (proc != null && Regex.IsMatch(line, @"^\s*--\s*END\s*$")) { procs[proc] = string.Join("\n", body); proc = null; }
             else (proc == null ? plain : body).Add(line);
         }
