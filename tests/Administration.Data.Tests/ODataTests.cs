@@ -12,7 +12,7 @@ namespace Administration.Data.Tests;
 
 public class ODataTests
 {
-    private static async Task<(WebApplicationFactory<Program> Host, ConcurrentQueue<string> Log)> HostFor(string tenantId)
+    private static (WebApplicationFactory<Program> Host, ConcurrentQueue<string> Log) HostFor(string tenantId)
     {
         var log = new ConcurrentQueue<string>();
         var host = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b
@@ -38,7 +38,7 @@ public class ODataTests
         {
             await services.Get<IUserDataService>().CreateUser(NewUser(root, roleId, first, last), "", tenantId, false);
         }
-        var (host, _) = await HostFor(tenantId);
+        var (host, _) = HostFor(tenantId);
         using var client = host.CreateClient();
 
         var users = await Get(client, "/odata/Users");
@@ -61,7 +61,7 @@ public class ODataTests
     public async Task ShortcodeOrRefererPicksTheDatabaseSetForIt()
     {
         var (_, tenantId, _) = await NewTenant();
-        var (host, _) = await HostFor(tenantId);
+        var (host, _) = HostFor(tenantId);
         using var client = host.CreateClient();
         var request = (string header, string value) =>
         {
@@ -83,7 +83,7 @@ public class ODataTests
     public async Task PrintOnAListingContextReachesTheLog()
     {
         var (_, tenantId, _) = await NewTenant();
-        var (host, log) = await HostFor(tenantId);
+        var (host, log) = HostFor(tenantId);
         using var scope = host.Services.CreateScope();
 
         await scope.ServiceProvider.GetRequiredService<EFCoreODataProvider>().Database.ExecuteSqlRawAsync("PRINT 'listing context says hello'");
