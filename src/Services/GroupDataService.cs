@@ -65,7 +65,7 @@ where [Reference] = @GroupReference
             });
 
             // Make sure this is an empty array
-            if (result.Users == null)
+            if (result != null && result.Users == null)
             {
                 result.Users = new List<User>();
             }

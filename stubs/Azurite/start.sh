@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Stand-in for Azure Blob Storage and its sign-in: starts Azurite (HTTPS, --oauth basic) and the
-# managed-identity stand-in on loopback, then writes WORK/env.sh with the exports the tests need.
+# managed-identity stand-in on loopback, makes the container `files`, then writes WORK/env.sh with
+# the exports the tests need.
 # --skipApiVersionCheck: Azure.Storage.Blobs 12.30 sends a newer API version than Azurite 3.35 knows.
 # Usage: bash stubs/Azurite/start.sh [WORK]   (WORK defaults to .ci/work; stop with stop.sh WORK)
 set -euo pipefail
@@ -34,6 +35,15 @@ for i in $(seq 60); do
     [ "$i" = 60 ] && { echo "storage stand-ins did not answer" >&2; exit 1; }
     sleep 1
 done
+
+# The storage account's container `files` (ConfigBlobContainerName in the example's settings):
+# one PUT with a token from the sign-in stand-in; 201 makes it, 409 says it is already there.
+token=$(curl -s -H "X-IDENTITY-HEADER: stand-in" "http://127.0.0.1:10090/msi/token?resource=https://storage.azure.com" \
+    | sed -n 's/.*"access_token":"\([^"]*\)".*/\1/p')
+status=$(curl -s -o "$work/container.log" -w '%{http_code}' -X PUT --cacert "$work/cert.pem" \
+    -H "Authorization: Bearer $token" -H "x-ms-version: 2021-12-02" -H "Content-Length: 0" \
+    "https://127.0.0.1:10000/devstoreaccount1/files?restype=container")
+case "$status" in 201|409) ;; *) echo "container files was not made ($status)" >&2; cat "$work/container.log" >&2; exit 1 ;; esac
 
 cat > "$work/env.sh" <<ENV
 export SSL_CERT_FILE=$work/ca.pem

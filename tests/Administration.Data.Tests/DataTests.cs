@@ -85,6 +85,7 @@ public class DataTests
         Assert.True(await groups.ReferenceExists(reference));
         await groups.DeleteGroup(group.GroupId, tenantId);
         Assert.False(await groups.ReferenceExists(reference));
+        Assert.Null(await groups.GetGroupById(group.GroupId));
     }
 
     [Fact]

@@ -1,14 +1,13 @@
 using System.Text;
 using Administration.Data.Contracts;
 using Azure;
-using Azure.Identity;
-using Azure.Storage.Blobs;
 using Microsoft.AspNetCore.Http;
 using static Administration.Data.Tests.Stand;
 
 namespace Administration.Data.Tests;
 
-// Needs Azurite and the sign-in stand-in: bash stubs/Azurite/start.sh, then source .ci/work/env.sh.
+// Needs Azurite, its container `files` and the sign-in stand-in: bash stubs/Azurite/start.sh, then
+// source .ci/work/env.sh.
 public class StorageTests
 {
     [Fact]
@@ -16,8 +15,6 @@ public class StorageTests
     {
         var endpoint = Environment.GetEnvironmentVariable("AZURE_STORAGE_ENDPOINT")
             ?? throw new InvalidOperationException("AZURE_STORAGE_ENDPOINT is not set: run stubs/Azurite/start.sh and source its env.sh");
-        // The storage account's side: the container exists before the service uses it.
-        await new BlobContainerClient(new Uri(endpoint + "/files"), new DefaultAzureCredential(false)).CreateIfNotExistsAsync();
         var storage = Joined(settings: new() { ["AzureStorage:AzureStorageEndpoint"] = endpoint, ["AzureStorage:ConfigBlobContainerName"] = "files" })
             .Get<IAzureStorageService>();
         var bytes = Encoding.UTF8.GetBytes("Name,Email\nAnn,ann@example.org\n\u00e9\u0000\u00ff");
