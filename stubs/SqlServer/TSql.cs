@@ -52,7 +52,8 @@ static class TSql
     }
 
     /// <summary>Types that the select list of a statement gives its expression columns:
-    /// CAST(… AS bit) and CASE … CAST(… AS bit) END are bit, COUNT int, COUNT_BIG bigint.</summary>
+    /// CAST(… AS bit) and CASE … CAST(… AS bit) END are bit, as is a column that names such an
+    /// expression's alias in a derived table; COUNT is int, COUNT_BIG bigint.</summary>
     public static Ty?[] Hints(string sql)
     {
         var s = Regex.Replace(Literal.Replace(sql, "''"), @"/\*.*?\*/|--[^\n]*", " ", RegexOptions.Singleline);
@@ -60,6 +61,7 @@ static class TSql
         for (int depth = 0; at < s.Length && !(depth == 0 && Word(s, at, "SELECT")); at++)
             depth += s[at] == '(' ? 1 : s[at] == ')' ? -1 : 0;
         if (at == s.Length) return [];
+        var bits = Regex.Matches(s, $@"\bAS\s+BIT\s*\)(?:\s*END)?\s+AS\s+({Name})", I).Select(m => m.Groups[1].Value).ToHashSet();
         var items = new List<Ty?>();
         at += Regex.Match(s[at..], @"^SELECT\s+(DISTINCT\s+)?", I).Length;
         for (int i = at, start = i, depth = 0; i <= s.Length; i++)
@@ -69,7 +71,7 @@ static class TSql
             else if (c == ')') depth--;
             else if (depth == 0 && (c is ',' or ';' || Word(s, i, "FROM")))
             {
-                items.Add(Hint(s[start..i].Trim()));
+                items.Add(Hint(s[start..i].Trim(), bits));
                 start = i + 1;
                 if (c != ',') break;
             }
@@ -82,10 +84,10 @@ static class TSql
         && (i == 0 || !(char.IsLetterOrDigit(s[i - 1]) || s[i - 1] == '_'))
         && (i + w.Length == s.Length || !(char.IsLetterOrDigit(s[i + w.Length]) || s[i + w.Length] == '_'));
 
-    static Ty? Hint(string item)
+    static Ty? Hint(string item, HashSet<string> bits)
     {
         item = Regex.Replace(item, @"\s+AS\s+(\[[^\]]*\]|""[^""]*""|\w+)$", "", I);
-        if (Regex.IsMatch(item, @"\bAS\s+BIT\s*\)(\s*END)?$", I)) return Ty.Bit;
+        if (Regex.IsMatch(item, @"\bAS\s+BIT\s*\)(\s*END)?$", I) || bits.Contains(Regex.Match(item, $@"^{Name}\.({Name})$").Groups[1].Value)) return Ty.Bit;
         if (Regex.IsMatch(item, @"^COUNT_BIG\s*\(", I)) return Ty.BigInt;
         if (Regex.IsMatch(item, @"^COUNT\s*\(", I)) return Ty.Int;
         return null;

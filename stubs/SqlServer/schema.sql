@@ -283,7 +283,7 @@ SELECT o.TenantId, @newid, o.OrganisationId, json_extract(@group, '$.groupTypeId
     coalesce(json_extract(@group, '$.integrated'), 0), strftime('%Y-%m-%dT%H:%M:%S+00:00', 'now')
 FROM vw_Organisation_Get o WHERE o.OrganisationId = json_extract(@group, '$.organisationId');
 INSERT INTO GroupUsers SELECT g.TenantId, g.GroupId, json_extract(u.value, '$.userId'), json_extract(u.value, '$.roleId')
-FROM Groups g, json_each(@group, '$.users') u WHERE g.GroupId = @newid;
+FROM Groups g, json_each(@group, '$.users') u WHERE g.GroupId = @newid AND u.type = 'object';
 SELECT GroupId FROM Groups WHERE GroupId = @newid;
 -- END
 
@@ -297,7 +297,7 @@ WHERE GroupId = @groupId AND GroupId IN (SELECT GroupId FROM vw_Group_Get);
 DELETE FROM GroupUsers WHERE GroupId = @groupId AND json_type(@group, '$.users') = 'array'
   AND GroupId IN (SELECT GroupId FROM vw_Group_Get);
 INSERT INTO GroupUsers SELECT g.TenantId, g.GroupId, json_extract(u.value, '$.userId'), json_extract(u.value, '$.roleId')
-FROM vw_Group_Get g, json_each(@group, '$.users') u WHERE g.GroupId = @groupId;
+FROM vw_Group_Get g, json_each(@group, '$.users') u WHERE g.GroupId = @groupId AND u.type = 'object';
 -- END
 
 -- PROCEDURE sp_GroupDelete

@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 using Administration.Data.Contracts;
+using Administration.Data.Models.Structure;
 using Administration.Data.Services;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.EntityFrameworkCore;
@@ -34,10 +35,15 @@ public class ODataTests
     {
         var (services, tenantId, root) = await NewTenant();
         var roleId = (await services.Get<IRoleDataService>().GetAllRoles()).First().RoleId;
+        var created = new List<User>();
         foreach (var (first, last) in new[] { ("Zoe", "Adams"), ("Ann", "Brown") })
         {
-            await services.Get<IUserDataService>().CreateUser(NewUser(root, roleId, first, last), "", tenantId, false);
+            created.Add(await services.Get<IUserDataService>().CreateUser(NewUser(root, roleId, first, last), "", tenantId, false));
         }
+        var newGroup = (string name, List<User>? members) => services.Get<IGroupDataService>().CreateGroup(new Group
+            { OrganisationId = root.OrganisationId, Name = Text(name), StartDate = DateTimeOffset.Now, EndDate = DateTimeOffset.Now.AddDays(1), Users = members }, tenantId);
+        await newGroup("Year 1", [created[0]]);
+        await newGroup("Year 2", null);
         var (host, _) = HostFor(tenantId);
         using var client = host.CreateClient();
 
@@ -45,7 +51,8 @@ public class ODataTests
         var found = await Get(client, "/odata/Users?$search=Ann");
         var chosen = await Get(client, "/odata/Users?$select=FirstName&$orderby=FirstName");
         var organisations = await Get(client, "/odata/Organisations");
-        var groups = await Get(client, "/odata/Groups");
+        var groups = await Get(client, "/odata/Groups?$select=Name&$expand=Users&$orderby=Name");
+        var withGroups = await Get(client, "/odata/Users?$select=Email&$expand=Groups($expand=Group($select=Name))&$orderby=LastName");
 
         Assert.Equal(2, users.GetProperty("@odata.count").GetInt32());
         Assert.Equal(["Adams", "Brown"], users.GetProperty("value").EnumerateArray().Select(u => u.GetProperty("LastName").GetString()));
@@ -54,7 +61,9 @@ public class ODataTests
         Assert.Equal(["Ann", "Zoe"], chosen.GetProperty("value").EnumerateArray().Select(u => u.GetProperty("FirstName").GetString()));
         Assert.False(chosen.GetProperty("value")[0].TryGetProperty("LastName", out _));
         Assert.Equal(2, organisations.GetProperty("value")[0].GetProperty("UserCount").GetInt32());
-        Assert.Equal(0, groups.GetProperty("@odata.count").GetInt32());
+        Assert.Equal(created[0].UserId, Assert.Single(groups.GetProperty("value")[0].GetProperty("Users").EnumerateArray()).GetProperty("UserId").GetGuid());
+        Assert.Empty(groups.GetProperty("value")[1].GetProperty("Users").EnumerateArray());
+        Assert.Equal("Year 1", Assert.Single(withGroups.GetProperty("value")[0].GetProperty("Groups").EnumerateArray()).GetProperty("Group").GetProperty("Name").GetString());
     }
 
     [Fact]
