@@ -21,11 +21,12 @@ public class ImportTests
         Fill(workbook, 3, ["FirstName(en-GB)", "Bob", "LastName(en-GB)", "Ray", "Email", "bob@example.com", "OrgSystemId", root.SystemId,
             "OrganisationRole", "Tutor", "GroupSystemId", "unknown", "GroupRole", "Student"]);
         Fill(workbook, 4, ["LastName(en-GB)", "Cole", "Email", "cy@example.com", "OrgSystemId", root.SystemId, "OrganisationRole", "Student"]);
+        Fill(workbook, 5, ["FirstName(en-GB)", "Di", "LastName(en-GB)", "Dee", "Email", "di@example.com", "OrgSystemId", "unknown", "OrganisationRole", "Tutor"]);
 
         var results = await import.ValidateImportRecordsFromStream<UserRecord>(Save(workbook), tenantId);
         var imported = await import.ImportRecords(results.Where(r => r.IsValid).Select(r => r.ImportObject!).ToList(), tenantId);
 
-        Assert.Equal([[], ["Group System Id doesn't relate to any groups"], ["First name is required."]], results.Select(r => r.ValidationErrors));
+        Assert.Equal([[], ["Group System Id doesn't relate to any groups"], ["First name is required."], ["OrganisationId cannot be empty."]], results.Select(r => r.ValidationErrors));
         Assert.Equal("UserRecord successfully imported", Assert.Single(imported.Messages).Message);
         Assert.Equal("Ann", (await services.Get<IUserDataService>().GetUserByEmail(email)).FirstName["en-GB"]);
     }

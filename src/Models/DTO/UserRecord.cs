@@ -7,6 +7,7 @@
 using Administration.Data.Contracts;
 using System.ComponentModel.DataAnnotations;
 using Administration.Data.Models.Structure;
+using Administration.Data.Utility;
 
 namespace Administration.Data.Models.DTO;
 
@@ -66,15 +67,18 @@ public class UserRecord : IImportRecord
     public Guid? GroupRoleId { get; set; }
     
     /// <summary>
-    /// Organisation Id of the user, this will be populated by the import process
+    /// Organisation Id of the user, this will be populated by the import process; NonEmptyGuid
+    /// rejects a row whose lookup left it empty, which Required on a Guid never does
     /// </summary>
     [Required]
+    [NonEmptyGuid]
     public Guid OrganisationId { get; set; }
     
     /// <summary>
     /// Role Id of the user, this will be populated by the import process
     /// </summary>
     [Required]
+    [NonEmptyGuid]
     public Guid RoleId { get; set; }
     /// <summary>
     /// Implements the IImportRecord member, replacing its null default with the entered
