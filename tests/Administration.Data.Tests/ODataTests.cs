@@ -49,6 +49,7 @@ public class ODataTests
 
         var users = await Get(client, "/odata/Users");
         var found = await Get(client, "/odata/Users?$search=Ann");
+        var combined = await Get(client, "/odata/Users?$search=Zoe OR (Brown AND NOT Ann)");
         var chosen = await Get(client, "/odata/Users?$select=FirstName&$orderby=FirstName");
         var organisations = await Get(client, "/odata/Organisations");
         var groups = await Get(client, "/odata/Groups?$select=Name&$expand=Users&$orderby=Name");
@@ -58,6 +59,7 @@ public class ODataTests
         Assert.Equal(["Adams", "Brown"], users.GetProperty("value").EnumerateArray().Select(u => u.GetProperty("LastName").GetString()));
         Assert.False(users.GetProperty("value")[0].TryGetProperty("Reference", out _));
         Assert.Equal("Ann", Assert.Single(found.GetProperty("value").EnumerateArray()).GetProperty("FirstName").GetString());
+        Assert.Equal("Zoe", Assert.Single(combined.GetProperty("value").EnumerateArray()).GetProperty("FirstName").GetString());
         Assert.Equal(["Ann", "Zoe"], chosen.GetProperty("value").EnumerateArray().Select(u => u.GetProperty("FirstName").GetString()));
         Assert.False(chosen.GetProperty("value")[0].TryGetProperty("LastName", out _));
         Assert.Equal(2, organisations.GetProperty("value")[0].GetProperty("UserCount").GetInt32());
