@@ -32,31 +32,39 @@ public class EFCoreODataProviderScopedFactory : IDbContextFactory<EFCoreODataPro
         // A pooled instance may have served an earlier request, so the connection string and
         // session values below are set on every call.
         var context = _pooledFactory.CreateDbContext();
-        
-        // Must come before OpenConnection, because a connection string cannot be changed while the
-        // connection is open.
-        context.Database.SetConnectionString(_dynamicConnectionStringProvider.GetConnectionString());
-
-        // Opened explicitly so that EF Core keeps this one connection for the context's lifetime.
-        // Session context belongs to the connection, and a fresh connection would not carry the
-        // values.
-        context.Database.OpenConnection();
-        
-        using var cmd = context.Database.GetDbConnection().CreateCommand();
-        // A null or empty TenantId skips the call and leaves the TENANTID key unset for this
-        // session.
-        if (!string.IsNullOrEmpty(_context.TenantId))
+        try
         {
-            cmd.CommandText = "EXEC sp_set_session_context @key=N'TENANTID', @value=@TenantId;";
-            cmd.Parameters.Add(new SqlParameter("TenantId", _context.TenantId));
-            cmd.ExecuteNonQuery();
+            // Must come before OpenConnection, because a connection string cannot be changed while the
+            // connection is open.
+            context.Database.SetConnectionString(_dynamicConnectionStringProvider.GetConnectionString());
+
+            // Opened explicitly so that EF Core keeps this one connection for the context's lifetime.
+            // Session context belongs to the connection, and a fresh connection would not carry the
+            // values.
+            context.Database.OpenConnection();
+
+            using var cmd = context.Database.GetDbConnection().CreateCommand();
+            // A null or empty TenantId skips the call and leaves the TENANTID key unset for this
+            // session.
+            if (!string.IsNullOrEmpty(_context.TenantId))
+            {
+                cmd.CommandText = "EXEC sp_set_session_context @key=N'TENANTID', @value=@TenantId;";
+                cmd.Parameters.Add(new SqlParameter("TenantId", _context.TenantId));
+                cmd.ExecuteNonQuery();
+            }
+
+            if (!string.IsNullOrEmpty(_context.OrganisationHierarchy))
+            {
+                cmd.CommandText = "EXEC sp_set_session_context @key=N'OrganisationHierarchy', @value=@OrganisationHierarchy;";
+                cmd.Parameters.Add(new SqlParameter("OrganisationHierarchy", _context.OrganisationHierarchy));
+                cmd.ExecuteNonQuery();
+            }
         }
-
-        if (!string.IsNullOrEmpty(_context.OrganisationHierarchy))
+        catch
         {
-            cmd.CommandText = "EXEC sp_set_session_context @key=N'OrganisationHierarchy', @value=@OrganisationHierarchy;";
-            cmd.Parameters.Add(new SqlParameter("OrganisationHierarchy", _context.OrganisationHierarchy));
-            cmd.ExecuteNonQuery();
+            // The context goes back to the pool, closing the connection it opened.
+            context.Dispose();
+            throw;
         }
 
         return context;

@@ -27,7 +27,15 @@ EXEC sp_set_session_context @key=N'OrganisationHierarchy', @value='/';
         {
             command.CommandText = setSessionCommand;
             command.Parameters.Add(new SqlParameter("TenantId", (object)_context.TenantId));
-            command.ExecuteNonQuery();
+            try
+            {
+                command.ExecuteNonQuery();
+            }
+            catch
+            {
+                connection.Dispose();
+                throw;
+            }
         }
 
         return connection;
@@ -49,7 +57,15 @@ EXEC sp_set_session_context @key=N'OrganisationHierarchy', @value='/';
         {
             command.CommandText = setSessionCommand;
             command.Parameters.Add(new SqlParameter("TenantId", (object)_context.TenantId));
-            await command.ExecuteNonQueryAsync();
+            try
+            {
+                await command.ExecuteNonQueryAsync();
+            }
+            catch
+            {
+                connection.Dispose();
+                throw;
+            }
         }
 
         return connection;

@@ -202,7 +202,15 @@ EXEC sp_set_session_context @key=N'OrganisationHierarchy', @value=@OrganisationH
 ";
                 command.Parameters.Add(new SqlParameter("TenantId", _context.TenantId));
                 command.Parameters.Add(new SqlParameter("OrganisationHierarchy", _context.OrganisationHierarchy));
-                command.ExecuteNonQuery();
+                try
+                {
+                    command.ExecuteNonQuery();
+                }
+                catch
+                {
+                    connection.Dispose();
+                    throw;
+                }
             }
             return connection;
         }
@@ -220,7 +228,15 @@ EXEC sp_set_session_context @key=N'OrganisationHierarchy', @value=@OrganisationH
 ";
                 command.Parameters.Add(new SqlParameter("TenantId", _context.TenantId));
                 command.Parameters.Add(new SqlParameter("OrganisationHierarchy", _context.OrganisationHierarchy));
-                await command.ExecuteNonQueryAsync();
+                try
+                {
+                    await command.ExecuteNonQueryAsync();
+                }
+                catch
+                {
+                    connection.Dispose();
+                    throw;
+                }
             }
             return connection;
         }
@@ -236,7 +252,8 @@ EXEC sp_set_session_context @key=N'OrganisationHierarchy', @value=@OrganisationH
                     {
                         command.Parameters.AddRange(parameters);
                     }
-                    return (T)await command.ExecuteScalarAsync();
+                    var result = await command.ExecuteScalarAsync();
+                    return result is DBNull ? default! : (T)result!;
                 }
             }
         }
@@ -251,7 +268,8 @@ EXEC sp_set_session_context @key=N'OrganisationHierarchy', @value=@OrganisationH
                     {
                         command.Parameters.AddRange(parameters);
                     }
-                    return (T)command.ExecuteScalar();
+                    var result = command.ExecuteScalar();
+                    return result is DBNull ? default! : (T)result!;
                 }
             }
         }
