@@ -97,7 +97,10 @@ where [Reference] = @GroupReference
             {
                 await _myprogressUserDataService.CreateGroup(groupId, group.OrganisationId, group, tenantId);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Could not create group {GroupId} in the tenant's system.", groupId);
+            }
             return await GetGroupById(groupId);
         }
 
@@ -112,7 +115,10 @@ where [Reference] = @GroupReference
             {
                 await _myprogressUserDataService.DeleteOrganisationGroup(id, tenantId);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Could not delete group {GroupId} in the tenant's system.", id);
+            }
         }
 
         public async Task<bool> ReferenceExists(string reference)

@@ -31,7 +31,7 @@ public class MyprogressClient : IDataClient
 
         // start the timer
         sw.Start();
-        var url = HttpUtility.UrlDecode(systemUrl) + "/" + apiUrl;
+        var url = HttpUtility.UrlDecode(systemUrl) + "/" + apiUrl.TrimStart('/');
         HttpResponseMessage response;
         if (string.IsNullOrEmpty(content))
         {

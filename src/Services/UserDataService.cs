@@ -81,15 +81,16 @@ FOR JSON PATH, WITHOUT_ARRAY_WRAPPER
             var userId = await _connectionProvider.ExecuteScalarStoredProcedureAsync<Guid>(UserCreateSP, new SqlParameter("user", userJson));
             if (sendVerification)
             {
-                await SendVerification(userId, authToken, tenantId, userJson);
+                await SendVerification(userId, authToken, tenantId);
             }
 
             try
             {
                 await _myprogressUserDataService.CreateUser(user, userId, user.OrganisationId, user.Email, user.Email, tenantId, "student" );
             }
-            catch
+            catch (Exception ex)
             {
+                _logger.LogError(ex, "Could not create user {UserId} in the tenant's system.", userId);
             }
 
             return await GetUserById(userId);
@@ -107,7 +108,7 @@ where [Email] = @email
             var userId = await _noHierachyConnectionProvider.ExecuteScalarStoredProcedureAsync<Guid>(UserCreateSP, new SqlParameter("user", userJson));
             if (sendVerification)
             {
-                await SendVerification(userId, authToken, tenantId, userJson);
+                await SendVerification(userId, authToken, tenantId, JsonSerializer.Serialize(await GetUserByIdNonHierarchy(userId), _jsonSerializerOptions));
             }
 
             try
@@ -115,8 +116,9 @@ where [Email] = @email
                 await _myprogressUserDataService.CreateUser(user, userId, user.OrganisationId, user.Email, user.Email, tenantId, roleName);
 
             }
-            catch
+            catch (Exception ex)
             {
+                _logger.LogError(ex, "Could not create user {UserId} in the tenant's system.", userId);
             }
 
             return await GetUserByIdNonHierarchy(userId);

@@ -5,7 +5,6 @@ using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Text.RegularExpressions;
 
 namespace RemoteSystem;
 
@@ -41,8 +40,7 @@ public sealed class RemoteSystemStandIn : IDisposable
     /// <summary>The body last posted to the path, or null.</summary>
     public string? Posted(string path) => _posted.GetValueOrDefault(Normalise(path));
 
-    // MyprogressClient joins the system URL and "/api/..." with another "/": "//" counts as "/".
-    private static string Normalise(string path) => Regex.Replace(path.Split('?')[0], "/{2,}", "/");
+    private static string Normalise(string path) => path.Split('?')[0];
 
     private async Task ServeAsync()
     {
