@@ -132,7 +132,10 @@ where [Reference] = @OrganisationReference
             {
                 await _myprogressUserDataService.CreateOrganisation(organisationId, parentId, model, tenantId);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Could not create organisation {OrganisationId} in the tenant's system.", organisationId);
+            }
             return await GetOrganisationByIdAsync(organisationId);
         }
 
