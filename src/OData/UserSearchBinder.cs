@@ -27,11 +27,11 @@ namespace Administration.Data.OData
                 switch (context.ElementClrType.Name)
                 {
                     case nameof(ListUser):
-                        return (Expression<Func<ListUser, bool>>)(p => ((p.FirstName + " " + p.LastName).Contains((string?)searchTermNode.Text) || ((p.Reference != null && p.Reference.Contains((string?)searchTermNode.Text)) || ((p.Email != null && p.Email.Contains((string?)searchTermNode.Text)) || (p.DisplayName != null && p.DisplayName.Contains((string?)searchTermNode.Text)))) || p.CustomProperties.Any((SimpleUserCustomProperty c) => (c.PropertyValue != null && c.PropertyValue.Contains((string?)searchTermNode.Text)))));
+                        return (Expression<Func<ListUser, bool>>)(p => (p.FirstName + " " + p.LastName).Contains(searchTermNode.Text) || p.Reference != null && p.Reference.Contains(searchTermNode.Text) || p.Email != null && p.Email.Contains(searchTermNode.Text) || p.DisplayName != null && p.DisplayName.Contains(searchTermNode.Text) || p.CustomProperties.Any(c => c.PropertyValue != null && c.PropertyValue.Contains(searchTermNode.Text)));
                     case nameof(ListOrganisation):
-                        return (Expression<Func<ListOrganisation, bool>>)(p => (p.Name.Contains((string?)searchTermNode.Text) || (p.Reference != null && p.Reference.Contains((string?)searchTermNode.Text)) || p.CustomProperties.Any((SimpleOrganisationCustomProperty c) => (c.PropertyValue != null && c.PropertyValue.Contains((string?)searchTermNode.Text)))));
+                        return (Expression<Func<ListOrganisation, bool>>)(p => p.Name.Contains(searchTermNode.Text) || p.Reference != null && p.Reference.Contains(searchTermNode.Text) || p.CustomProperties.Any(c => c.PropertyValue != null && c.PropertyValue.Contains(searchTermNode.Text)));
                     case nameof(ListGroup):
-                        return (Expression<Func<ListGroup, bool>>)(p => (p.Name.Contains((string?)searchTermNode.Text) || (p.Reference != null && p.Reference.Contains((string?)searchTermNode.Text)) || p.CustomProperties.Any((SimpleGroupCustomProperty c) => (c.PropertyValue != null && c.PropertyValue.Contains((string?)searchTermNode.Text)))));
+                        return (Expression<Func<ListGroup, bool>>)(p => p.Name.Contains(searchTermNode.Text) || p.Reference != null && p.Reference.Contains(searchTermNode.Text) || p.CustomProperties.Any(c => c.PropertyValue != null && c.PropertyValue.Contains(searchTermNode.Text)));
                     default:
                         break;
                 }
