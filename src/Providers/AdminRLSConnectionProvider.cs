@@ -25,8 +25,8 @@ EXEC sp_set_session_context @key=N'MKMADMINQUERY', @value=1;
         using (var command = connection.CreateCommand())
         {
             command.CommandText = setSessionCommand;
-            command.Parameters.Add(new SqlParameter("TenantId", (object)_context.TenantId));
-            command.Parameters.Add(new SqlParameter("OrganisationHierarchy", (object)_context.OrganisationHierarchy));
+            command.Parameters.Add(new SqlParameter("TenantId", _context.TenantId));
+            command.Parameters.Add(new SqlParameter("OrganisationHierarchy", _context.OrganisationHierarchy));
             command.ExecuteNonQuery();
         }
 
@@ -47,8 +47,8 @@ EXEC sp_set_session_context @key=N'MKMADMINQUERY', @value=1;
         using (var command = connection.CreateCommand())
         {
             command.CommandText = setSessionCommand;
-            command.Parameters.Add(new SqlParameter("TenantId", (object)_context.TenantId));
-            command.Parameters.Add(new SqlParameter("OrganisationHierarchy", (object)_context.OrganisationHierarchy));
+            command.Parameters.Add(new SqlParameter("TenantId", _context.TenantId));
+            command.Parameters.Add(new SqlParameter("OrganisationHierarchy", _context.OrganisationHierarchy));
             await command.ExecuteNonQueryAsync();
         }
 

@@ -34,17 +34,17 @@ namespace Administration.Data.Providers
                 return _defaultConnectionString;
             }
 
-            var referer = default(string?);
-            var shortcode = default(string?);
+            string? referer = null;
+            string? shortcode = null;
 
             if (_httpContextAccessor.HttpContext.Request.Headers.ContainsKey(ShortcodeHeaderKey))
             {
-                shortcode = (string)_httpContextAccessor.HttpContext.Request.Headers[ShortcodeHeaderKey]!;
+                shortcode = _httpContextAccessor.HttpContext.Request.Headers[ShortcodeHeaderKey];
             }
 
             if (_httpContextAccessor.HttpContext.Request.Headers.ContainsKey(RefererHeaderKey))
             {
-                referer = (string)_httpContextAccessor.HttpContext.Request.Headers[RefererHeaderKey]!;
+                referer = _httpContextAccessor.HttpContext.Request.Headers[RefererHeaderKey];
             }
 
             return _applicationSettingsProvider.GetConnectionStringFromReplyUrlOrShortCodeAsync(referer, shortcode)
@@ -58,17 +58,17 @@ namespace Administration.Data.Providers
                 return _defaultConnectionString;
             }
 
-            var referer = default(string?);
-            var shortcode = default(string?);
+            string? referer = null;
+            string? shortcode = null;
 
             if (_httpContextAccessor.HttpContext.Request.Headers.ContainsKey(ShortcodeHeaderKey))
             {
-                shortcode = (string)_httpContextAccessor.HttpContext.Request.Headers[ShortcodeHeaderKey]!;
+                shortcode = _httpContextAccessor.HttpContext.Request.Headers[ShortcodeHeaderKey];
             }
 
             if (_httpContextAccessor.HttpContext.Request.Headers.ContainsKey(RefererHeaderKey))
             {
-                referer = (string)_httpContextAccessor.HttpContext.Request.Headers[RefererHeaderKey]!;
+                referer = _httpContextAccessor.HttpContext.Request.Headers[RefererHeaderKey];
             }
 
             return await _applicationSettingsProvider.GetConnectionStringFromReplyUrlOrShortCodeAsync(referer, shortcode);

@@ -26,7 +26,7 @@ EXEC sp_set_session_context @key=N'OrganisationHierarchy', @value='/';
         using (var command = connection.CreateCommand())
         {
             command.CommandText = setSessionCommand;
-            command.Parameters.Add(new SqlParameter("TenantId", (object)_context.TenantId));
+            command.Parameters.Add(new SqlParameter("TenantId", _context.TenantId));
             try
             {
                 command.ExecuteNonQuery();
@@ -56,7 +56,7 @@ EXEC sp_set_session_context @key=N'OrganisationHierarchy', @value='/';
         using (var command = connection.CreateCommand())
         {
             command.CommandText = setSessionCommand;
-            command.Parameters.Add(new SqlParameter("TenantId", (object)_context.TenantId));
+            command.Parameters.Add(new SqlParameter("TenantId", _context.TenantId));
             try
             {
                 await command.ExecuteNonQueryAsync();

@@ -44,7 +44,7 @@ Select [Terminology]
                 {
                     innerDict[keyValue.Key] = keyValue.Value.Value;
                 }
-                responseDict[key] = (TranslatedProperty) innerDict;
+                responseDict[key] = innerDict;
             }
 
             return responseDict;
