@@ -50,11 +50,10 @@ where [Reference] = @GroupReference
 
         public async Task<Guid?> GetGroupBySystemIdAsync(string systemId)
         {
-            var groupId = await _connectionProvider.ExecuteScalarAsync<Guid?>(GetGroupIdBySystemId, new SqlParameter[]
+            return await _connectionProvider.ExecuteScalarAsync<Guid?>(GetGroupIdBySystemId, new SqlParameter[]
             {
                 new("SystemId", systemId)
             });
-            return groupId;
         }
 
         public async Task<Group?> GetGroupById(Guid id)
