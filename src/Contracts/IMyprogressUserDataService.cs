@@ -10,7 +10,7 @@ public interface IMyprogressUserDataService
 {
     Task CreateGroup(Guid groupId, Guid organisationId, Group group, string tenantId);
 
-    Task CreateOrganisation(Guid guid, Guid parentId, Organisation model, string tenantId);
+    Task CreateOrganisation(Guid organisationId, Guid parentId, Organisation model, string tenantId);
 
     Task CreateUser(User user, Guid userId, Guid organisationId, string userName, string email, string password, string roleName);
 

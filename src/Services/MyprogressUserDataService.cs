@@ -34,9 +34,9 @@ public class MyprogressUserDataService : IMyprogressUserDataService
         await SendAsync(tenantId, "group", group);
     }
 
-    public async Task CreateOrganisation(Guid guid, Guid parentId, Organisation model, string tenantId)
+    public async Task CreateOrganisation(Guid organisationId, Guid parentId, Organisation model, string tenantId)
     {
-        model.OrganisationId = guid;
+        model.OrganisationId = organisationId;
         model.ParentId = parentId;
         await SendAsync(tenantId, "organisation", model);
     }
