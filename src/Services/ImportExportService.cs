@@ -48,14 +48,14 @@ public class ImportExportService : IImportExportService
         var validationResults = new List<Models.DTO.ValidationResult<T>>();
         using (var reader = ExcelReaderFactory.CreateReader(stream))
         {
-            var r = reader.AsDataSet(new ExcelDataSetConfiguration()
+            var dataSet = reader.AsDataSet(new ExcelDataSetConfiguration()
             {
                 ConfigureDataTable = _ => new ExcelDataTableConfiguration()
                 {
                     UseHeaderRow = true
                 }
             });
-            var worksheet = r.Tables[0];
+            var worksheet = dataSet.Tables[0];
 
             var rowCount = worksheet.Rows.Count;
 
@@ -211,7 +211,7 @@ public class ImportExportService : IImportExportService
                 {
                     var message = new ImportReturnMessage()
                     {
-                        MessageType = "Information",
+                        MessageType = ImportReturnMessage.Information,
                         Message = typeof(T).Name + " successfully imported",
                     };
                     importResult.ImportedObjects.Add(importedObject);
@@ -221,7 +221,7 @@ public class ImportExportService : IImportExportService
                 {
                     var message = new ImportReturnMessage()
                     {
-                        MessageType = "Error",
+                        MessageType = ImportReturnMessage.Error,
                         Message = $"Failed to create " + typeof(T).Name,
                     };
                     importResult.Messages.Add(message);
@@ -231,7 +231,7 @@ public class ImportExportService : IImportExportService
             {
                 var message = new ImportReturnMessage()
                 {
-                    MessageType = "Error",
+                    MessageType = ImportReturnMessage.Error,
                     Message = $"Error occurred while creating " + typeof(T).Name + ": " + ex.Message,
                 };
                 importResult.Messages.Add(message);
@@ -320,44 +320,43 @@ public class ImportExportService : IImportExportService
 
     private void GenerateGroupData(IXLWorksheet worksheet, PropertyInfo[] properties, List<LocalizationModel> languages)
     {
-        var r = new Random();
+        var random = new Random();
         int columnIndex = 1;
         for (int row = 2; row <= 3; row++)
         {
-            var x = new GroupRecord();
+            var record = new GroupRecord();
             foreach (var property in properties)
             {
                 if (property.GetCustomAttribute<ExcelIgnoreAttribute>() == null)
                 {
                     if (property.PropertyType == typeof(TranslatedProperty))
                     {
-                        var name = new TranslatedProperty();
+                        var translated = new TranslatedProperty();
                         foreach (var language in languages)
                         {
-                            var p = $"Group {property.Name} {row} ({language.Name})";
-                            name[language.Name] = p;
+                            translated[language.Name] = $"Group {property.Name} {row} ({language.Name})";
                         }
-                        property.SetValue(x, name);
+                        property.SetValue(record, translated);
                     }
                     else if (property.Name == "StartDate")
                     {
-                        property.SetValue(x, DateTimeOffset.Now.AddDays(r.Next(1, 30)));
+                        property.SetValue(record, DateTimeOffset.Now.AddDays(random.Next(1, 30)));
                     }
                     else if (property.Name == "EndDate")
                     {
-                        property.SetValue(x, DateTimeOffset.Now.AddDays(r.Next(31, 365)));
+                        property.SetValue(record, DateTimeOffset.Now.AddDays(random.Next(31, 365)));
                     }
                     else if (property.Name == "OrgReference")
                     {
-                        property.SetValue(x, $"OrgRef{row}");
+                        property.SetValue(record, $"OrgRef{row}");
                     }
                     else if (property.Name == "OrgSystemId")
                     {
-                        property.SetValue(x, $"OrgSysId{row}");
+                        property.SetValue(record, $"OrgSysId{row}");
                     }
                     else if (property.Name == "GroupTypeName")
                     {
-                        property.SetValue(x, $"Group Type {row}");
+                        property.SetValue(record, $"Group Type {row}");
                     }
                 }
             }
@@ -367,7 +366,7 @@ public class ImportExportService : IImportExportService
                 if (property.GetCustomAttribute<ExcelIgnoreAttribute>() == null)
                 {
 
-                    var value = property.GetValue(x);
+                    var value = property.GetValue(record);
 
                     if (value is TranslatedProperty translatedName)
                     {
